@@ -1,0 +1,9 @@
+using System.Collections.Concurrent;
+
+namespace BELDARIX.Generator.Library
+{
+    internal static class Singletons
+    {
+        static public Random Rand { get { return Random.Shared; } }
+    }
+}
