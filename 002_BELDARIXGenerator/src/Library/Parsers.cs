@@ -20,6 +20,40 @@ namespace BELDARIX.Generator.Library
         public T? Single { get; set; }
 
         public bool IsSingleValue { get; set; }
+
+        public ParsedValue()
+        {
+        }
+
+        public ParsedValue(T single)
+        {
+            Single = single;
+            IsSingleValue = true;
+        }
+
+        public ParsedValue(T min, T max)
+        {
+            Min = min;
+            Max = max;
+        }
+
+        /// <summary>
+        /// The single value, or a whole number drawn anew at every read from Min to Max, both included.
+        /// </summary>
+        public T Collapsed
+        {
+            get
+            {
+                if (IsSingleValue)
+                {
+                    return Single!;
+                }
+
+                long low = long.CreateTruncating(T.Min(Min!, Max!));
+                long high = long.CreateTruncating(T.Max(Min!, Max!));
+                return T.CreateTruncating(Singletons.Rand.NextInt64(low, high + 1));
+            }
+        }
     }
 
     public static partial class Parsers
@@ -258,6 +292,15 @@ namespace BELDARIX.Generator.Library
             }
 
             return result;
+        }
+
+        /// <summary>
+        /// Parses a number in invariant culture. A malformed number throws.
+        /// </summary>
+        public static T ParseNumber<T>(string text)
+            where T : INumber<T>
+        {
+            return T.Parse(text.Trim(), NumberStyles.Number, CultureInfo.InvariantCulture);
         }
     }
 }
