@@ -18,8 +18,8 @@ public class MacroTests
     [Fact]
     public void NestedCallsAreExpandedFirstAndQuoted()
     {
-        Assert.Equal("SELECT 6, 'hello', '  7', 'cde'",
-            Generate("""SELECT ::length(::toupper("a\"b, c")), '::left("hello, world", 5)', '::padleft(7, 3)', '::substring(abcdef, 2, 3)'"""));
+        Assert.Equal("SELECT 6, 'hello', '  7', 'cde', 9",
+            Generate("""SELECT ::length(::toupper("a\"b, c")), '::left("hello, world", 5)', '::padleft(7, 3)', '::substring(abcdef, 2, 3)', ::length(MAX(a, b))"""));
         Assert.Matches(new Regex(@"^\d{4}-\d{2}-\d{2} \d{2}:\d{2}:\d{2}$"), Generate("::date ::time"));
     }
 

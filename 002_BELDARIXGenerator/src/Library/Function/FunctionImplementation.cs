@@ -15,7 +15,7 @@ public static partial class FunctionImplementation
     /// inside is consumed only when it closes an earlier "(", so the match ends at the parenthesis
     /// that closes the call. The bare form allows hyphens in the name.
     /// </summary>
-    [GeneratedRegex(@"(?<![\w\]])::(?:[a-zA-Z_][a-zA-Z0-9_]*\s*\(((?<BR>\()|(?<-BR>\))|[^()]*)+\)|[a-zA-Z_][\w-]*)", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"(?<![\w\]])::(?:[a-zA-Z_][a-zA-Z0-9_]*\s*\(((?<BR>\()|(?<-BR>\))|(?>[^()]+))*\)|[a-zA-Z_][\w-]*)", RegexOptions.IgnoreCase)]
     private static partial Regex MacroRegex();
 
     /// <summary>

@@ -88,7 +88,7 @@ public static class FunctionParser
                 while (position < paramString.Length && char.IsWhiteSpace(paramString[position]))
                     position++;
             }
-            else if (paramString[position] == ',')
+            else if (paramString[position] == ',' && parenDepth == 0)
             {
                 position++;
                 // Whitespace after a comma is skipped. Whitespace before a comma stays in an
