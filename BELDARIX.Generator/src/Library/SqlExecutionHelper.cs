@@ -8,35 +8,35 @@ namespace BELDARIX.Generator.Library
 {
     public class SqlExecutionHelper
     {
-        private readonly WorkloadUnit _processor;
+        private readonly WorkloadUnit _workloadUnit;
         private const string PerfMark = "4420D32A-8F09-4773-9411-026B27188043";
         private const string PerfStatement = "\r\n;SELECT '4420D32A-8F09-4773-9411-026B27188043' as Mark, total_elapsed_time, reads, logical_reads, writes, cpu_time FROM sys.dm_exec_requests WHERE session_id = @@SPID";
 
-        internal SqlExecutionHelper(WorkloadUnit processor)
+        internal SqlExecutionHelper(WorkloadUnit workloadUnit)
         {
-            _processor = processor;
+            _workloadUnit = workloadUnit;
         }
 
         public SqlConnection GetConnection()
         {
-            if (_processor.Config == null)
+            if (_workloadUnit.Config == null)
             {
                 throw new SWGWorkloadException("No configuration has been loaded.");
             }
 
             var cb = new SqlConnectionStringBuilder
             {
-                IntegratedSecurity = _processor.Config.IntegratedSecurity,
+                IntegratedSecurity = _workloadUnit.Config.IntegratedSecurity,
 
-                ApplicationName = _processor.Config.Application,
-                InitialCatalog = _processor.Config.Database,
-                DataSource = _processor.Config.Server
+                ApplicationName = _workloadUnit.Config.Application,
+                InitialCatalog = _workloadUnit.Config.Database,
+                DataSource = _workloadUnit.Config.Server
             };
 
-            if (!_processor.Config.IntegratedSecurity)
+            if (!_workloadUnit.Config.IntegratedSecurity)
             {
-                cb.UserID = _processor.Config.UserName;
-                cb.Password = _processor.Config.Password;
+                cb.UserID = _workloadUnit.Config.UserName;
+                cb.Password = _workloadUnit.Config.Password;
             }
 
             return new SqlConnection(cb.ToString());
@@ -48,13 +48,13 @@ namespace BELDARIX.Generator.Library
 
             try
             {
-                if (_processor.Config == null)
+                if (_workloadUnit.Config == null)
                 {
                     throw new SWGWorkloadException("No configuration has been loaded.");
                 }
 
                 using var command = new SqlCommand(statement, connection);
-                command.CommandTimeout = Math.Max(0, _processor.Config.CommandTimeout.Collapsed);
+                command.CommandTimeout = Math.Max(0, _workloadUnit.Config.CommandTimeout.Collapsed);
 
                 using var reader = command.ExecuteReader();
                 if (reader.Read())
@@ -62,14 +62,14 @@ namespace BELDARIX.Generator.Library
                     value = reader[0]?.ToString() ?? string.Empty;
                 }
 
-                _processor.Statistics.AddCommand();
+                _workloadUnit.Statistics.AddCommand();
             }
             catch (Exception ex)
             {
-                _processor.WorkloadSet.InvokeExceptionEvent(new SWGWorkloadException(ex.Message)
+                _workloadUnit.WorkloadSet.InvokeExceptionEvent(new SWGWorkloadException(ex.Message)
                 {
                     Statement = statement,
-                    FileName = _processor.FileName
+                    FileName = _workloadUnit.FileName
                 });
             }
 
@@ -112,15 +112,15 @@ namespace BELDARIX.Generator.Library
 
             try
             {
-                if (_processor.Config == null)
+                if (_workloadUnit.Config == null)
                 {
                     throw new SWGWorkloadException("No configuration has been loaded.");
                 }
 
                 using var command = new SqlCommand(statement, connection);
-                command.CommandTimeout = Math.Max(0, _processor.Config.CommandTimeout.Collapsed);
+                command.CommandTimeout = Math.Max(0, _workloadUnit.Config.CommandTimeout.Collapsed);
 
-                using var killRegistration = _processor.KillToken.Register(() =>
+                using var killRegistration = _workloadUnit.KillToken.Register(() =>
                 {
                     try
                     {
@@ -140,7 +140,7 @@ namespace BELDARIX.Generator.Library
                     {
                         if (readSqlPerfMeasurements && reader.GetString(0) == PerfMark)
                         {
-                            _processor.Statistics.AddServerMetrics(
+                            _workloadUnit.Statistics.AddServerMetrics(
                                 Convert.ToDouble(reader["total_elapsed_time"]),
                                 Convert.ToDouble(reader["reads"]),
                                 Convert.ToDouble(reader["logical_reads"]),
@@ -158,14 +158,14 @@ namespace BELDARIX.Generator.Library
                             }
 
                             //Tell the statistics engine that we read a record.
-                            _processor.Statistics.AddRecord(reader.FieldCount);
+                            _workloadUnit.Statistics.AddRecord(reader.FieldCount);
 
-                            int recordDelay = _processor.Config.RecordDelay.Collapsed;
+                            int recordDelay = _workloadUnit.Config.RecordDelay.Collapsed;
 
                             if (recordDelay > 0)
                             {
                                 //The SQL statement was cancelled in another thread.
-                                if (!_processor.Sleep(recordDelay, _processor.KillToken))
+                                if (!_workloadUnit.Sleep(recordDelay, _workloadUnit.KillToken))
                                 {
                                     command.Cancel();
                                     return true;
@@ -175,19 +175,19 @@ namespace BELDARIX.Generator.Library
                     }
                 } while (reader.NextResult());
 
-                _processor.Statistics.AddCommand();
+                _workloadUnit.Statistics.AddCommand();
 
                 return true;
             }
             catch (Exception ex)
             {
                 //Exceptions should only happen if an explicit cancel has been request.
-                if (!_processor.KillToken.IsCancellationRequested)
+                if (!_workloadUnit.KillToken.IsCancellationRequested)
                 {
-                    _processor.WorkloadSet.InvokeExceptionEvent(new SWGWorkloadException(ex.Message)
+                    _workloadUnit.WorkloadSet.InvokeExceptionEvent(new SWGWorkloadException(ex.Message)
                     {
                         Statement = rawStatement,
-                        FileName = _processor.FileName
+                        FileName = _workloadUnit.FileName
                     });
                 }
 

@@ -5,9 +5,9 @@ namespace BELDARIX.Generator.Library;
 /// <summary>
 /// Counters for one workload unit, shared by its worker threads. Every read and write takes _sync.
 /// </summary>
-public class WorkerStatistics(WorkloadUnit processor)
+public class WorkerStatistics(WorkloadUnit workloadUnit)
 {
-    private readonly WorkloadUnit _processor = processor;
+    private readonly WorkloadUnit _workloadUnit = workloadUnit;
     private int _threadCount = 0;
     private readonly object _sync = new();
 
@@ -21,7 +21,7 @@ public class WorkerStatistics(WorkloadUnit processor)
             {
                 Values = _snapshot,
                 ThreadCount = _threadCount,
-                FileName = _processor.FileName,
+                FileName = _workloadUnit.FileName,
             };
 
             // A fresh values object starts the next interval at zero. The returned snapshot keeps
