@@ -10,7 +10,7 @@ namespace BELDARIX.Generator.Library
     {
         private readonly WorkloadUnit _workloadUnit;
         private const string PerfMark = "4420D32A-8F09-4773-9411-026B27188043";
-        private const string PerfStatement = "\r\n;SELECT '4420D32A-8F09-4773-9411-026B27188043' as Mark, total_elapsed_time, reads, logical_reads, writes, cpu_time FROM sys.dm_exec_requests WHERE session_id = @@SPID";
+        private const string PerfStatement = "\r\n;SELECT '" + PerfMark + "' as Mark, total_elapsed_time, reads, logical_reads, writes, cpu_time FROM sys.dm_exec_requests WHERE session_id = @@SPID";
 
         internal SqlExecutionHelper(WorkloadUnit workloadUnit)
         {
@@ -154,7 +154,7 @@ namespace BELDARIX.Generator.Library
                             {
                                 string value = reader[i]?.ToString() ?? string.Empty;
 
-                                var value1 = SHA1.HashData(Encoding.UTF8.GetBytes(value));
+                                SHA1.HashData(Encoding.UTF8.GetBytes(value));
                             }
 
                             //Tell the statistics engine that we read a record.
