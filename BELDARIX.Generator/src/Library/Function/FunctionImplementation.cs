@@ -86,7 +86,7 @@ public static partial class FunctionImplementation
             case "ds":
                 {
                     // Lookup uses the upper-cased name, so DataSamples keys must be upper case.
-                    string name = (function.Parameters.Get<string>("assetName")).ToUpper();
+                    string name = function.Parameters.Get<string>("assetName").ToUpper();
                     if (!workloadUnit.WorkloadSet.DataSamples.TryGetValue(name, out string[]? lines))
                         throw new SWGWorkloadException("Asset " + name + " is not defined.") { FileName = workloadUnit.FileName };
                     if (lines.Length == 0)
@@ -130,16 +130,10 @@ public static partial class FunctionImplementation
             case "sql":
                 return ExecuteScalarStatement(workloadUnit, function.Parameters.Get<string>("statement"));
             case "tickcount":
-                {
-                    long tickCount = Environment.TickCount64;
-                    return tickCount.ToString(CultureInfo.InvariantCulture);
-                }
+                return Environment.TickCount64.ToString(CultureInfo.InvariantCulture);
             case "date":
             case "time":
-                {
-                    var time = DateTime.Now;
-                    return time.ToString(function.Parameters.Get<string>("format"), CultureInfo.InvariantCulture);
-                }
+                return DateTime.Now.ToString(function.Parameters.Get<string>("format"), CultureInfo.InvariantCulture);
             case "decimal":
                 {
                     double min = function.Parameters.Get<double>("min");
@@ -152,10 +146,7 @@ public static partial class FunctionImplementation
                     return randVal.ToString("0.####", CultureInfo.InvariantCulture);
                 }
             case "guid":
-                {
-                    Guid guid = Guid.NewGuid();
-                    return guid.ToString();
-                }
+                return Guid.NewGuid().ToString();
             case "left":
                 {
                     string text = function.Parameters.Get<string>("text");

@@ -137,12 +137,10 @@ public static class FunctionParser
         // Unknown names are rejected here, before any function runs.
         var proto = FunctionPrototypeDefinitions.Get(fnName) ?? throw new SWGWorkloadException($"Unknown function '{fnName}' on line {fileLine}.");
 
-        var functionCall = new FunctionCallInstance(
+        return new FunctionCallInstance(
             prototype: proto,
             args: args,
             line: fileLine
         );
-
-        return functionCall;
     }
 }
