@@ -2,8 +2,6 @@ using System.Drawing;
 using System.Text;
 using BELDARIX.Engine;
 using BELDARIX.Generator.Library;
-using static BELDARIX.Generator.Library.Constants;
-using static BELDARIX.Generator.Library.StringExtensions;
 
 namespace BELDARIX.Generator
 {

@@ -1,4 +1,3 @@
-using Microsoft.Data.SqlClient;
 using System.Globalization;
 using System.Numerics;
 using System.Text;

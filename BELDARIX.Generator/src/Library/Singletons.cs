@@ -1,5 +1,3 @@
-using System.Collections.Concurrent;
-
 namespace BELDARIX.Generator.Library
 {
     internal static class Singletons

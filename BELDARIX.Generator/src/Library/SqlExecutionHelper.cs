@@ -2,7 +2,6 @@ using Microsoft.Data.SqlClient;
 using System.Security.Cryptography;
 using System.Text;
 using BELDARIX.Engine;
-using static BELDARIX.Generator.Library.Constants;
 
 namespace BELDARIX.Generator.Library
 {

@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Data.Common;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
